@@ -1,8 +1,8 @@
 using log4net;
 using Microsoft.Owin.Security.OAuth;
 using Evtaren.Api.Models;
-using Na.Core.Lib;
-using Na.Dao.Entity;
+using Evtaren.Core.Lib;
+using Evtaren.Dao.Entity;
 using Newtonsoft.Json;
 using Software;
 using Software.Auth;

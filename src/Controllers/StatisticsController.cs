@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
-using System.Web.Http.Cors;
 
 namespace Evtaren.Api.Controllers
 {

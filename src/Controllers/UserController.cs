@@ -9,9 +9,9 @@ using Software.Encrypt;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using System.Web.Http.Cors;
 
 namespace Evtaren.Api.Controllers
 {
@@ -70,7 +70,7 @@ namespace Evtaren.Api.Controllers
             OperationResult result = new OperationResult();
             if (!ModelState.IsValid)
             {
-                result.ResultType = OperationResultType.ParaError;
+                result.ResultType = OperationResultType.ParamError;
                 result.Message = Language.Default[IdentityUtils.GetErrorMessage(ModelState)];
                 return result;
             }

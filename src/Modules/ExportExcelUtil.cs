@@ -1,4 +1,5 @@
 using log4net;
+using Evtaren.Core.Lib;
 using Evtaren.Logging;
 using Evtaren.Dao.Entity;
 using OfficeOpenXml;
@@ -448,28 +449,8 @@ namespace Evtaren.Api.Modules
         /// </summary>
         public static string[] WriteImageHyperLink(string timeExtend, CheckResults item, string[] arrays)
         {
-            // The folder name starts from the current local time as yyyyMMddHHmmss, 14 digits.
-            string ImageNo = DateTime.Now.ToString("yyyyMMddHHmmss");
-            //此处将时间戳的后4位换为开始时间的后4位
-            string[] BeginTimeArr = timeExtend.Split('-');
-            // timeExtend is split on '-'. The last two characters of the first part and of the
-            // second part form four digits. Both parts must be at least two characters long, and a
-            // second part must exist, or Substring/indexing throws.
-            string BeginHourStr = BeginTimeArr[0].Substring(BeginTimeArr[0].Length - 2, 2);
-            string BeginMinStr = BeginHourStr+BeginTimeArr[1].Substring(BeginTimeArr[1].Length - 2, 2);
-            // The last four digits of the timestamp (minutes and seconds) are replaced by those
-            // four digits. For example, with timeExtend "x09-y30", a timestamp whose first ten
-            // digits are 2024050112 becomes "2024050112" + "0930". The folder name then matches
-            // for all rows exported in the same hour, unless the export crosses an hour boundary.
-            ImageNo = ImageNo.Substring(0, ImageNo.Length - 4)+BeginMinStr;
-            //检查医生名称
-            string docName = item.DoctorName + "_" + item.DoctorID;
-            //检查部位
-            string partType = item.CheckPart;
-            //检查结果类型
-            string resultType = (item.DiseaseType ?? string.Empty) + "_" + ((item.DiseaseType ?? string.Empty) == ("良性") ? "Benign" : (item.DiseaseType) == ("恶性") ? "Malignant" : "") + "_" + item.ResultID;
             //图片路径
-            string imagePath = System.IO.Path.Combine("export_img_" + ImageNo, docName, partType, resultType);
+            string imagePath = ExportImgService.GetImageFolder(timeExtend, item);
             //合并数据
             List<string> strs = arrays.ToList<String>();
             // Index 3 is the position of the "Picture Hyperlink" column in every table. The first
@@ -1291,9 +1272,6 @@ namespace Evtaren.Api.Modules
 
             try
             {
-                // EPPlus needs a license context before a package is created. Setting it is a
-                // static, process-wide assignment.
-                ExcelPackage.LicenseContext = LicenseContext.Commercial;
                 ExcelPackage excel = new ExcelPackage();
 
                 var worksheet = excel.Workbook.Worksheets.Add(sheetName);
@@ -1372,7 +1350,6 @@ namespace Evtaren.Api.Modules
 
             try
             {
-                ExcelPackage.LicenseContext = LicenseContext.Commercial;
                 ExcelPackage excel = new ExcelPackage();
 
                 // Sheets appear in the order they are added, so the outlined results come first

@@ -6,6 +6,7 @@ using Autofac;
 using Autofac.Integration.WebApi;
 using Owin;
 using Autofac.Integration.Owin;
+using Autofac.Extras.DynamicProxy;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json.Converters;
@@ -29,7 +30,7 @@ namespace Evtaren.Api.Modules
         /// </summary>
         /// <param name="config"></param>
         /// <param name="app"></param>
-        public static void UseAutofac(HttpConfiguration config, IAppBuilder app)
+        public static void UseAutofac(this HttpConfiguration config, IAppBuilder app)
         {
             // Controllers get property injection. Services and repositories get a new instance on
             // every resolve, so none of them may hold per-request state that other consumers
@@ -40,9 +41,11 @@ namespace Evtaren.Api.Modules
             builder.RegisterApiControllers(Assembly.GetExecutingAssembly()).PropertiesAutowired();
 
             //注册Services程序集
+            builder.RegisterType<InvokeLog>().Named<Castle.DynamicProxy.IInterceptor>(INTERCEPT);
             builder.RegisterAssemblyTypes(Assembly.Load("Evtaren.Core.Lib"))
                 .Where(x => x.IsClass && x.IsPublic && x.Name.EndsWith("Service"))
-                .AsSelf().PropertiesAutowired(PropertyWiringOptions.PreserveSetValues).InstancePerDependency();
+                .AsSelf().PropertiesAutowired(PropertyWiringOptions.PreserveSetValues).InstancePerDependency()
+                .EnableClassInterceptors().InterceptedBy(INTERCEPT);
             // Only public classes whose names end in "Repository" are registered, and only under
             // their interfaces. A repository without an interface cannot be resolved.
             builder.RegisterAssemblyTypes(Assembly.Load("Evtaren.Dao.MySQL"))
@@ -66,7 +69,7 @@ namespace Evtaren.Api.Modules
         /// webapi 样式约束，角色鉴权等
         /// </summary>
         /// <param name="config"></param>
-        public static void UseRoutes(HttpConfiguration config)
+        public static void UseRoutes(this HttpConfiguration config)
         {
             // The assembly resolver is replaced before routes are mapped, so controller discovery
             // uses the custom list of assemblies.
