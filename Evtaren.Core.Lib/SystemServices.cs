@@ -254,10 +254,10 @@ namespace Evtaren.Core.Lib
                     _process = null;
                     return new OperationResult(OperationResultType.Success, "stopped", false);
                 }
-                string program = ConfigExtend.AppSetting("analysisProgram");
-                if (string.IsNullOrEmpty(program) || !File.Exists(program))
+                string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigExtend.AppSetting("analysisProgram") ?? string.Empty);
+                if (!File.Exists(program))
                     return new OperationResult(OperationResultType.ValueNonExist, "analysis program not found", false);
-                _process = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(program)) });
+                _process = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(program) });
                 return new OperationResult(OperationResultType.Success, "started", true);
             }
         }

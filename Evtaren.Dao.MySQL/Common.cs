@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
@@ -49,9 +50,17 @@ namespace Software
     /// </summary>
     public static class ConfigExtend
     {
+        // values written by ConfigUtils.SetConfig; Mono's RefreshSection does not reload appSettings
+        private static readonly ConcurrentDictionary<string, string> _written = new ConcurrentDictionary<string, string>();
+
         public static string AppSetting(string key)
         {
-            return ConfigurationManager.AppSettings[key];
+            return _written.TryGetValue(key, out string value) ? value : ConfigurationManager.AppSettings[key];
+        }
+
+        internal static void Written(string key, string value)
+        {
+            _written[key] = value;
         }
 
         public static string ConnectionStrings(string name)
@@ -77,6 +86,7 @@ namespace Software.Utility
                 config.AppSettings.Settings[key].Value = value;
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
+            ConfigExtend.Written(key, value);
         }
     }
 }

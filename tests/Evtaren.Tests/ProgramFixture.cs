@@ -191,6 +191,32 @@ namespace Evtaren.Tests
             Assert.Equal(Success, (int)result["resultType"]);
         }
 
+        /// <summary>POST api/check/insert as admin; answers the new check's Append (guid, checkid, imagepath).</summary>
+        public JToken InsertCheck(string checkpart, string imagename, string creator = "admin", string fingerprint = null, bool nodrawoutline = false, string content = "image")
+        {
+            var result = Post("api/check/insert", new
+            {
+                checkpart,
+                imagename,
+                imagebase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(content)),
+                creator,
+                creatorname = "医生" + creator,
+                imagefingerprint = fingerprint,
+                imagefingerno = 1,
+                nodrawoutline
+            }, TokenOf("admin", "admin"));
+            Assert.Equal(Success, (int)result["resultType"]);
+            return result["append"];
+        }
+
+        /// <summary>Saves a diagnosis with these analysis fields through api/check/dia/save.</summary>
+        public JToken Diagnose(JToken check, string cpid, object fields)
+        {
+            var content = JObject.FromObject(fields);
+            content["checkid"] = check["checkid"];
+            return Post("api/check/dia/save", new { guid = (string)check["guid"], cpid, rlevel = 3, ContentJson = content.ToString() });
+        }
+
         public void Dispose()
         {
             try
