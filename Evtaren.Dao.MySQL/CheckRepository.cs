@@ -149,11 +149,12 @@ namespace Evtaren.Dao.MySQL
             if (!string.IsNullOrEmpty(filter.DoctorID)) where.Add("c.doctorid = @DoctorID");
             if (filter.ImageType.HasValue) where.Add("r.imagetype = @ImageType");
             if (filter.IsChecked.HasValue) where.Add("IFNULL(c.ischecked, 0) = @IsChecked");
+            string order = orderByDesc ? "DESC" : "ASC";
             return Query<CheckResults>($@"SELECT c.checkpart AS CheckPart, c.guid AS CheckGuid, c.checkid AS CheckID, r.resultid AS ResultID, c.doctorid AS DoctorID,
                 c.doctorname AS DoctorName, r.imagetype AS ImageType, r.imagename AS ImageName, r.imagepath AS ImagePath, r.imagefingerno AS ImageFingerNo,
                 c.nodrawoutline AS NoDrawOutline, c.ischecked AS IsChecked, c.doctor_diag AS Doctor_Diag, r.createtime AS CreateTime, r.contentjson AS ContentJson
                 FROM results r JOIN checks c ON c.guid = r.checkguid WHERE {string.Join(" AND ", where)}
-                ORDER BY r.createtime {(orderByDesc ? "DESC" : "ASC")}, r.resultno", filter);
+                ORDER BY r.createtime {order}, r.resultid {order}", filter);
         }
 
         public void Insert(MultiBaseModel result)
