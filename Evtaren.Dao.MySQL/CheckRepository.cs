@@ -21,8 +21,6 @@ namespace Evtaren.Dao.MySQL
 
     public class ChecksRepository : MySqlRepositoryBase, IChecksRepository
     {
-        private static readonly string[] UpdatableColumns = { "machinetype", "check_rate" };
-
         public Checks Get(string guid)
         {
             return QueryFirst<Checks>("SELECT * FROM checks WHERE guid = @guid AND isactive = 1", new { guid });
@@ -86,7 +84,6 @@ namespace Evtaren.Dao.MySQL
         /// </summary>
         public int Update(string guid, string column, object value, string updator)
         {
-            if (!UpdatableColumns.Contains(column)) throw new ArgumentException(column);
             return Execute($"UPDATE checks SET {column} = @value, updator = @updator, updatetime = NOW() WHERE guid = @guid", new { guid, value, updator });
         }
 
