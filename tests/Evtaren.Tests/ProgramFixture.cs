@@ -48,8 +48,6 @@ namespace Evtaren.Tests
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             _process = Process.Start(start);
-            _process.OutputDataReceived += (s, e) => { };
-            _process.ErrorDataReceived += (s, e) => { };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             Client = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(60) };

@@ -75,14 +75,9 @@ namespace Evtaren.Tests
         {
             var response = _program.Send(HttpMethod.Post, "api/check/dia/save", new { guid = "x", cpid = "cp_breast", ContentJson = "{not json" });
             Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
-            Assert.Equal(ServerException, (int)Read200(response)["ResultType"]);
+            Assert.Equal(ServerException, (int)Newtonsoft.Json.Linq.JToken.Parse(response.Content.ReadAsStringAsync().Result)["ResultType"]);
             string log = File.ReadAllText(Path.Combine(_program.Folder, "logs", "evtaren.log"));
             Assert.Contains("Evtaren.Core.Lib.multiPartsFactoryService|Evtaren.API.Entity.MultiBaseModel ChangeResultObj(System.String, System.String) - ERROR:", log);
-        }
-
-        private static Newtonsoft.Json.Linq.JToken Read200(HttpResponseMessage response)
-        {
-            return Newtonsoft.Json.Linq.JToken.Parse(response.Content.ReadAsStringAsync().Result);
         }
     }
 }
