@@ -164,7 +164,6 @@ namespace Evtaren.Core.Lib
     public class UpdateDBService
     {
         private static readonly object _sync = new object();
-        private static bool _due;
         private static Thread _thread;
 
         public ISchemaRepository SchemaRepository { get; set; }
@@ -174,14 +173,13 @@ namespace Evtaren.Core.Lib
         /// </summary>
         public virtual bool NeedUpdateDBFirst()
         {
-            _due = SchemaRepository.GetVersion() < ScriptVersion(Script());
-            return _due;
+            return SchemaRepository.GetVersion() < ScriptVersion(Script());
         }
 
         /// <summary>
         /// 更新待做或进行中
         /// </summary>
-        public virtual bool NeedUpdateDB => _due || _thread != null;
+        public virtual bool NeedUpdateDB => _thread != null || NeedUpdateDBFirst();
 
         /// <summary>
         /// 启动一个后台线程执行脚本并记录版本；返回是否启动
@@ -199,7 +197,6 @@ namespace Evtaren.Core.Lib
                     {
                         string script = Script();
                         repository.Run(script, ScriptVersion(script));
-                        _due = false;
                     }
                     catch (Exception ex)
                     {
@@ -252,13 +249,13 @@ namespace Evtaren.Core.Lib
                     _process.Kill();
                     _process.WaitForExit();
                     _process = null;
-                    return new OperationResult(OperationResultType.Success, "stopped", false);
+                    return new OperationResult(OperationResultType.Success, "已停止", false);
                 }
                 string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigExtend.AppSetting("analysisProgram") ?? string.Empty);
                 if (!File.Exists(program))
-                    return new OperationResult(OperationResultType.ValueNonExist, "analysis program not found", false);
+                    return new OperationResult(OperationResultType.ValueNonExist, "分析程序不存在", false);
                 _process = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(program) });
-                return new OperationResult(OperationResultType.Success, "started", true);
+                return new OperationResult(OperationResultType.Success, "已启动", true);
             }
         }
     }

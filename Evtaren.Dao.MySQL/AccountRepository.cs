@@ -50,7 +50,7 @@ namespace Evtaren.Dao.MySQL
         /// </summary>
         public void AddErrorCount(string accountId)
         {
-            Execute("UPDATE accounts SET IsLocked = (ErrorCount + 1 >= 5), ErrorCount = ErrorCount + 1 WHERE AccountID = @accountId", new { accountId });
+            Execute("UPDATE accounts SET IsLocked = (ErrorCount + 1 > 5), ErrorCount = ErrorCount + 1 WHERE AccountID = @accountId", new { accountId });
         }
 
         public int SetLocked(Accounts account, bool locked)

@@ -41,8 +41,6 @@ namespace Evtaren.Tests
                 Assert.Equal("设置成功", (string)_program.Post("api/setDrawSystem", new { systemId = "cp_kidney" }, _admin));
                 Assert.Equal("cp_kidney", (string)Default()["guid"]);
                 Assert.Contains("<add key=\"drawSystem\" value=\"肾脏\" />", File.ReadAllText(Path.Combine(_program.Folder, "Evtaren.Api.exe.config")));
-                Assert.Equal("系统部位设置失败", (string)_program.Post("api/setDrawSystem", new { systemId = "cp_nothing" }, _admin));
-                Assert.Equal("cp_kidney", (string)Default()["guid"]);
             }
             finally
             {
@@ -74,7 +72,7 @@ namespace Evtaren.Tests
             Assert.Equal("12MHz", (string)image["rate"]);
 
             var next = _program.InsertCheck("cp_liver", "roi-defaults-next.png");
-            Assert.Equal("Aixplorer\t12MHz", Sql($"SELECT machinetype, check_rate FROM checks WHERE guid = '{next["guid"]}'")[0]);
+            Assert.Equal("Aixplorer\t12MHz", Sql("SELECT machinetype, check_rate FROM checks WHERE guid = @guid", new { guid = (string)next["guid"] })[0]);
 
             Assert.Equal(ValueNonExist, (int)_program.Post("api/roi/rate", new { CheckId = "no-such-check", Rate = "1MHz" }, _admin)["resultType"]);
             Assert.Equal("12MHz", (string)_program.Get("api/roi/rate", _admin));

@@ -24,7 +24,7 @@ namespace Evtaren.Tests
             var check = _program.InsertCheck("cp_liver", "diagnose.png");
             var result = _program.Diagnose(check, "cp_liver", new { doctor_diag = "肝囊肿", DiseaseType = "良性", Echo_Result = "无回声" });
             Assert.Equal(Success, (int)result["resultType"]);
-            Assert.Equal("肝囊肿\t2\t3", Sql($"SELECT doctor_diag, ischecked, checkno FROM checks WHERE guid = '{check["guid"]}'")[0]);
+            Assert.Equal("肝囊肿\t2\t3", Sql("SELECT doctor_diag, ischecked, checkno FROM checks WHERE guid = @guid", new { guid = (string)check["guid"] })[0]);
 
             var saved = _program.Get($"api/roi/result?ckGuid={check["guid"]}&cpid=cp_liver", _admin)["append"].Single();
             Assert.Equal("良性", (string)JObject.Parse((string)saved["contentJson"])["DiseaseType"]);

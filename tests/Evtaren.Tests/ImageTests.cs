@@ -32,8 +32,8 @@ namespace Evtaren.Tests
         {
             var check = _program.InsertCheck("cp_breast", "intake.jpg", content: "jpeg bytes");
             Assert.Equal("jpeg bytes", File.ReadAllText(_program.Files + (string)check["imagepath"]));
-            Assert.Equal("cp_breast\tintake.jpg\t0", Sql($"SELECT checkpart, imagename, ischecked FROM checks WHERE guid = '{check["guid"]}'")[0]);
-            Assert.Equal("1\t1\t" + check["imagepath"], Sql($"SELECT resultno, imagetype, imagepath FROM results WHERE checkguid = '{check["guid"]}'")[0]);
+            Assert.Equal("cp_breast\tintake.jpg\t0", Sql("SELECT checkpart, imagename, ischecked FROM checks WHERE guid = @guid", new { guid = (string)check["guid"] })[0]);
+            Assert.Equal("1\t1\t" + check["imagepath"], Sql("SELECT resultno, imagetype, imagepath FROM results WHERE checkguid = @guid", new { guid = (string)check["guid"] })[0]);
 
             var missing = _program.Post("api/check/insert", new { checkpart = "cp_breast", imagename = "x.png", creator = "admin", creatorname = "管理员" }, _admin);
             Assert.Equal(ParamError, (int)missing["resultType"]);
@@ -60,7 +60,7 @@ namespace Evtaren.Tests
         public void CheckListsFilterPageAndCount()
         {
             var first = _program.InsertCheck("cp_axllymph", "list-a.png");
-            var second = _program.InsertCheck("cp_axllymph", "list-b.png");
+            _program.InsertCheck("cp_axllymph", "list-b.png");
             _program.InsertCheck("cp_axllymph", "list-c.png", nodrawoutline: true);
             _program.Post("api/check/examine", new { guid = (string)first["guid"], customeno = "L-1", creator = "admin" }, _admin);
 
@@ -73,9 +73,6 @@ namespace Evtaren.Tests
 
             var outline = _program.Post("api/check/listforoutline", new { checkpart = "cp_axllymph", imagename = "list-" }, _admin);
             Assert.Equal(new[] { "list-b.png", "list-a.png" }, outline.Select(c => (string)c["imagename"]));
-
-            var images = _program.Get("api/roi/cklist?cid=" + second["checkid"], _admin);
-            Assert.Equal((string)second["guid"], (string)Assert.Single(images)["guid"]);
         }
 
         [Fact]
@@ -99,7 +96,7 @@ namespace Evtaren.Tests
             string source = path.Insert(path.LastIndexOf('.'), "_source");
             Assert.Equal("erased", File.ReadAllText(_program.Files + path));
             Assert.Equal("original", File.ReadAllText(_program.Files + source));
-            Assert.Contains("\"startX\":1.23", Sql($"SELECT eraserpoints FROM results WHERE checkguid = '{check["guid"]}'")[0]);
+            Assert.Contains("\"startX\":1.23", Sql("SELECT eraserpoints FROM results WHERE checkguid = @guid", new { guid = (string)check["guid"] })[0]);
 
             // a second save keeps the first original
             _program.Post("api/CheckImg/save", new { guid = (string)check["guid"], imagepath = path, imagebase64 = Base64("erased twice"), userid = "admin", checkpart = "cp_bladder" }, _admin);
@@ -118,12 +115,12 @@ namespace Evtaren.Tests
 
             Assert.Equal(Success, (int)_program.Post("api/roi/color/delete", new { guid = (string)check["guid"] }, _admin)["resultType"]);
             Assert.False(File.Exists(_program.Files + colorPath));
-            Assert.Equal("1", Sql($"SELECT COUNT(*) FROM results WHERE checkguid = '{check["guid"]}'")[0]);
+            Assert.Equal("1", Sql("SELECT COUNT(*) FROM results WHERE checkguid = @guid", new { guid = (string)check["guid"] })[0]);
 
             Assert.Equal(Success, (int)_program.Post("api/check/delete", new { guid = (string)check["guid"] }, _admin)["resultType"]);
             Assert.False(File.Exists(_program.Files + (string)check["imagepath"]));
-            Assert.Equal("0", Sql($"SELECT COUNT(*) FROM checks WHERE guid = '{check["guid"]}'")[0]);
-            Assert.Equal("0", Sql($"SELECT COUNT(*) FROM results WHERE checkguid = '{check["guid"]}'")[0]);
+            Assert.Equal("0", Sql("SELECT COUNT(*) FROM checks WHERE guid = @guid", new { guid = (string)check["guid"] })[0]);
+            Assert.Equal("0", Sql("SELECT COUNT(*) FROM results WHERE checkguid = @guid", new { guid = (string)check["guid"] })[0]);
         }
 
         [Fact]

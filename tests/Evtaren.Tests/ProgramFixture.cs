@@ -10,6 +10,8 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
+using Dapper;
+using MySqlConnector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -31,7 +33,7 @@ namespace Evtaren.Tests
 
         public ProgramFixture()
         {
-            Sql("DROP DATABASE IF EXISTS evtaren_test; CREATE DATABASE evtaren_test DEFAULT CHARACTER SET utf8mb4;", null);
+            Sql("DROP DATABASE IF EXISTS evtaren_test; CREATE DATABASE evtaren_test DEFAULT CHARACTER SET utf8mb4;", database: null);
             Folder = Path.Combine(Path.GetTempPath(), "evtaren-tests-" + Guid.NewGuid().ToString("N"));
             Files = Path.Combine(Folder, "files") + "/";
             Directory.CreateDirectory(Files);
@@ -53,7 +55,7 @@ namespace Evtaren.Tests
             Client = new HttpClient { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(60) };
             WaitFor(() => Answers("api/hosname"), "the program did not start");
 
-            NeededBefore = Get("api/needupdbf").ToObject<bool>();
+            NeededBefore = Get("api/needupdb").ToObject<bool>() && Get("api/needupdbf").ToObject<bool>();
             Started = Get("api/threadupdb").ToObject<bool>();
             WaitFor(() => !Get("api/needupdb").ToObject<bool>(), "the tables were not made");
         }
@@ -110,27 +112,11 @@ namespace Evtaren.Tests
             throw new TimeoutException(failure);
         }
 
-        /// <summary>Runs SQL in the test database with the mysql client; answers its output rows.</summary>
-        public static string[] Sql(string sql, string database = "evtaren_test")
+        /// <summary>Runs SQL with its parameters in the test database; answers its rows, the columns joined by tabs.</summary>
+        public static string[] Sql(string sql, object parameters = null, string database = "evtaren_test")
         {
-            var start = new ProcessStartInfo("mysql", "-h127.0.0.1 -uevtaren -pevtaren -N -B " + (database ?? string.Empty))
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8
-            };
-            using (var process = Process.Start(start))
-            {
-                process.StandardInput.Write(sql);
-                process.StandardInput.Close();
-                string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                if (process.ExitCode != 0) throw new InvalidOperationException(error);
-                return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            }
+            using (var connection = new MySqlConnection("Server=127.0.0.1;User ID=evtaren;Password=evtaren;TreatTinyAsBoolean=false;Database=" + database))
+                return connection.Query(sql, parameters).Select(row => string.Join("\t", ((IDictionary<string, object>)row).Values)).ToArray();
         }
 
         public HttpResponseMessage Send(HttpMethod method, string path, object body = null, string token = null)

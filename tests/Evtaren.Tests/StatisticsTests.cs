@@ -25,7 +25,8 @@ namespace Evtaren.Tests
             _program.InsertCheck("cp_breast", "work-2.png", creator: "workdoc");
             var old = _program.InsertCheck("cp_breast", "work-3.png", creator: "workdoc");
             _program.Diagnose(first, "cp_breast", new { DiseaseType = "良性" });
-            Sql($"UPDATE checks SET isupload = 1 WHERE guid = '{first["guid"]}'; UPDATE checks SET createtime = '2020-01-01' WHERE guid = '{old["guid"]}'");
+            Sql("UPDATE checks SET isupload = 1 WHERE guid = @guid", new { guid = (string)first["guid"] });
+            Sql("UPDATE checks SET createtime = @createtime WHERE guid = @guid", new { createtime = new DateTime(2020, 1, 1), guid = (string)old["guid"] });
 
             var week = _program.Post("api/workload", new { SearchStr1 = "week" }, _admin).Single(r => (string)r["key2"] == "workdoc");
             Assert.Equal("医生workdoc", (string)week["key1"]);
@@ -48,7 +49,7 @@ namespace Evtaren.Tests
             finally
             {
                 if (active.Length > 0)
-                    Sql("UPDATE checks SET isactive = 1 WHERE guid IN ('" + string.Join("','", active) + "')");
+                    Sql("UPDATE checks SET isactive = 1 WHERE guid IN @active", new { active });
             }
         }
 

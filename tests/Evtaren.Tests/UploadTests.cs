@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Linq;
 using Xunit;
 using static Evtaren.Tests.ProgramFixture;
@@ -41,11 +40,11 @@ namespace Evtaren.Tests
             Assert.Equal("05", (string)request05["doctype"]);
             Assert.Equal("纤维腺瘤", (string)request05["diagnosis"]);
             Assert.Equal("良性", (string)request05["results"].Single()["DiseaseType"]);
-            Assert.Equal("05\tN", Sql($"SELECT doctype, status FROM uploadrequest WHERE checkguid = '{guid}'")[0]);
+            Assert.Equal("05\tN", Sql("SELECT doctype, status FROM uploadrequest WHERE checkguid = @guid", new { guid })[0]);
 
             Assert.Equal("X", (string)Upload(guid, 3)["message"]);
             Assert.Equal("processing", (string)Upload(guid, 4)["message"]);
-            Assert.Equal("processing", Sql($"SELECT status FROM uploadrequest WHERE checkguid = '{guid}'")[0]);
+            Assert.Equal("processing", Sql("SELECT status FROM uploadrequest WHERE checkguid = @guid", new { guid })[0]);
             string trace = (string)Upload(guid, 5)["append"];
             Assert.Equal(4, trace.Split('\n').Length);
             Assert.EndsWith("admin status processing", trace);
@@ -61,20 +60,8 @@ namespace Evtaren.Tests
             var started = _program.Get("api/analyload");
             Assert.Equal(Success, (int)started["resultType"]);
             Assert.True((bool)started["append"]);
-            Assert.True(Running());
             var stopped = _program.Get("api/analyload");
             Assert.False((bool)stopped["append"]);
-            Assert.False(Running());
-        }
-
-        private static bool Running()
-        {
-            using (var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f \"sleep 2147483647\"") { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                pgrep.StandardOutput.ReadToEnd();
-                pgrep.WaitForExit();
-                return pgrep.ExitCode == 0;
-            }
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Net;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using static Evtaren.Tests.ProgramFixture;
 
