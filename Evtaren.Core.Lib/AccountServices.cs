@@ -73,7 +73,7 @@ namespace Evtaren.Core.Lib
         public virtual OperationResult ModifyUserinfo(UserInfo info, string password)
         {
             if (AccountRepository.UpdateProfile(info) == 0)
-                return new OperationResult(OperationResultType.ValueNonExist, "user not found");
+                return new OperationResult(OperationResultType.ValueNonExist, "用户不存在");
             if (!string.IsNullOrEmpty(password))
             {
                 AccountRepository.SetPassword(new Accounts { Guid = info.Guid, Password = CryptCore.MD5(password), Updator = info.Updator, UpdateTime = info.UpdateTime }, false);
@@ -110,7 +110,7 @@ namespace Evtaren.Core.Lib
         public virtual OperationResult InsertUserInfo(UserInfo info)
         {
             if (AccountRepository.GetAccount(info.AccountID) != null)
-                return new OperationResult(OperationResultType.Error, "account exists");
+                return new OperationResult(OperationResultType.Error, "账号已存在");
             info.Guid = Guid.NewGuid().ToString();
             AccountRepository.InsertUser(info, new Accounts
             {

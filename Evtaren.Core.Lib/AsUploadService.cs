@@ -27,7 +27,7 @@ namespace Evtaren.Core.Lib
         {
             var check = ChecksRepository.Get(param.Guid);
             if (check == null)
-                return new OperationResult(OperationResultType.ValueNonExist, "check not found: " + param.Guid);
+                return new OperationResult(OperationResultType.ValueNonExist, "检查不存在：" + param.Guid);
             var request = UploadRepository.Get(param.Guid);
             if (param.Type == 1 || param.Type == 2)
             {
@@ -61,7 +61,7 @@ namespace Evtaren.Core.Lib
                 return json;
             }
             if (request == null)
-                return new OperationResult(OperationResultType.ValueNonExist, "no upload request: " + param.Guid);
+                return new OperationResult(OperationResultType.ValueNonExist, "上传请求不存在：" + param.Guid);
             switch (param.Type)
             {
                 case 3:
@@ -73,7 +73,7 @@ namespace Evtaren.Core.Lib
                 case 5:
                     return new OperationResult(OperationResultType.Success, request.status, request.trace);
                 default:
-                    return new OperationResult(OperationResultType.ParamError, "type");
+                    return new OperationResult(OperationResultType.ParamError, "类型错误");
             }
         }
 

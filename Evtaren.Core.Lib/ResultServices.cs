@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Evtaren.API.Entity;
 using Evtaren.Core.Lib.Serve;
 using Evtaren.Dao.Entity;

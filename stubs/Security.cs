@@ -124,9 +124,7 @@ namespace Microsoft.Owin.Security.Infrastructure
 {
     public interface IAuthenticationTokenProvider
     {
-        void Create(AuthenticationTokenCreateContext context);
         Task CreateAsync(AuthenticationTokenCreateContext context);
-        void Receive(AuthenticationTokenReceiveContext context);
         Task ReceiveAsync(AuthenticationTokenReceiveContext context);
     }
 
@@ -228,7 +226,6 @@ namespace Microsoft.Owin.Security.OAuth
         public bool IsValidated { get; protected set; }
         public string Error { get; private set; }
         public string ErrorDescription { get; private set; }
-        public bool HasError => Error != null;
 
         public void SetError(string error, string errorDescription = null)
         {
@@ -306,11 +303,9 @@ namespace Microsoft.Owin.Security.OAuth
     {
         public OAuthTokenEndpointContext(AuthenticationTicket ticket)
         {
-            Identity = ticket.Identity;
             Properties = ticket.Properties;
         }
 
-        public ClaimsIdentity Identity { get; }
         public AuthenticationProperties Properties { get; }
         public IDictionary<string, object> AdditionalResponseParameters { get; } = new Dictionary<string, object>();
     }

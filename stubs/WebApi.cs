@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Claims;
@@ -22,7 +21,6 @@ using System.Web.Http.Hosting;
 using System.Web.Http.Routing;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Autofac;
 using Autofac.Builder;
 using Autofac.Features.Scanning;
 using Autofac.Integration.WebApi;
@@ -201,43 +199,30 @@ namespace WebApi.HelpPage
 
         public string GetDocumentation(HttpControllerDescriptor controllerDescriptor)
         {
-            return Summary(Member("T:" + controllerDescriptor.ControllerType.FullName));
+            return null;
         }
 
         public string GetDocumentation(HttpActionDescriptor actionDescriptor)
         {
-            return Summary(ActionMember(actionDescriptor));
-        }
-
-        public string GetDocumentation(HttpParameterDescriptor parameterDescriptor)
-        {
-            return ActionMember(parameterDescriptor.ActionDescriptor)?.Elements("param")
-                .FirstOrDefault(p => (string)p.Attribute("name") == parameterDescriptor.ParameterName)?.Value.Trim();
-        }
-
-        public string GetResponseDocumentation(HttpActionDescriptor actionDescriptor)
-        {
-            return ActionMember(actionDescriptor)?.Element("returns")?.Value.Trim();
-        }
-
-        private XElement ActionMember(HttpActionDescriptor actionDescriptor)
-        {
             var method = (actionDescriptor as ReflectedHttpActionDescriptor)?.MethodInfo;
-            return method == null ? null : Member("M:" + method.DeclaringType.FullName + "." + method.Name);
-        }
-
-        private XElement Member(string name)
-        {
+            if (method == null)
+                return null;
+            string name = "M:" + method.DeclaringType.FullName + "." + method.Name;
             return _document.XPathSelectElements("/doc/members/member").FirstOrDefault(m =>
             {
                 var memberName = (string)m.Attribute("name");
                 return memberName == name || memberName.StartsWith(name + "(");
-            });
+            })?.Element("summary")?.Value.Trim();
         }
 
-        private static string Summary(XElement member)
+        public string GetDocumentation(HttpParameterDescriptor parameterDescriptor)
         {
-            return member?.Element("summary")?.Value.Trim();
+            return null;
+        }
+
+        public string GetResponseDocumentation(HttpActionDescriptor actionDescriptor)
+        {
+            return null;
         }
     }
 
