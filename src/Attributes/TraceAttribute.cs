@@ -59,7 +59,7 @@ namespace Evtaren.Api.Attributes
             }
             else
             {
-              var value = context.Response.Content.ReadAsStringAsync().Result;
+              var value = context.Response.Content?.ReadAsStringAsync().Result;
               traceModel.Response = value;
             }
           }

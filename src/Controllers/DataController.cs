@@ -241,6 +241,11 @@ namespace Evtaren.Api.Controllers
             if (!string.IsNullOrEmpty(path))
             {
                 var bm = mpFactory.CreateResultServer(cModel.checkpart).GetResultsByCheckGuid(cModel.guid).FirstOrDefault();
+                if (bm == null)
+                {
+                    rt.ResultType = OperationResultType.ValueNonExist;
+                    return rt;
+                }
                 bm.guid = null;
                 bm.resultid = null;
                 bm.resultno = 2;
@@ -355,7 +360,7 @@ namespace Evtaren.Api.Controllers
                     ischecked = x.ischecked,
                     creator = x.creator,
                     createtime = x.createtime,
-                    updator = x.creator,
+                    updator = x.updator,
                     updatetime = x.updatetime,
                     count_new = count_new,
                     count_ing = count_ing,

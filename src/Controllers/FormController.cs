@@ -99,6 +99,7 @@ namespace Evtaren.Api.Controllers
             string pc = string.Empty;
 
             //图片格式：jpg等
+            path = path.ToLowerInvariant(); //扩展名不区分大小写
             if (path.EndsWith(".jpe") || path.EndsWith(".jpeg") || path.EndsWith(".jpg"))
                 pc = "image/jpeg";
             else if (path.EndsWith(".png") || path.EndsWith(".pnz"))

@@ -82,7 +82,7 @@ namespace Evtaren.Api.Controllers
             var Updater = identity.AccountId;
 
             UserInfo info = JsonConvert.DeserializeObject<UserInfo>(userInfoView.ToString());
-            if (string.IsNullOrEmpty(info.Creator))
+            if (!string.IsNullOrEmpty(info.Creator))
             {
                 info.CreateTime = null;
                 info.Updator = Updater;

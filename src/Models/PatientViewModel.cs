@@ -77,7 +77,7 @@ namespace Evtaren.Api.Models
         /// <summary>
         /// 身份证号
         /// </summary>
-        [RegularExpression(@"^\d{17}[\d|X]|\d{15}$", ErrorMessage = "valid_message12")]
+        [RegularExpression(@"^\d{17}[\dX]|\d{15}$", ErrorMessage = "valid_message12")]
         public string Shenfenzheng { get; set; }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Evtaren.Api.Modules
             {
                 //写入日志文档
                 _log.Error(invoke.Method.DeclaringType.FullName + "|" + invoke.Method.ToString() + " - ERROR:", x);
-                throw x;
+                throw;
             }
         }
     }

@@ -171,7 +171,7 @@ namespace Evtaren.Tests
         /// <summary>Makes a user through api/saveuser as admin; its password is its account id.</summary>
         public void CreateUser(string account, string jurisdiction = "医生")
         {
-            var result = Post("api/saveuser", new { AccountID = account, UserName = "测试用户", Jurisdiction = jurisdiction, Creator = "admin" }, TokenOf("admin", "admin"));
+            var result = Post("api/saveuser", new { AccountID = account, UserName = "测试用户", Jurisdiction = jurisdiction }, TokenOf("admin", "admin"));
             Assert.Equal(Success, (int)result["resultType"]);
         }
 

@@ -34,16 +34,17 @@ namespace Evtaren.Tests
         [Fact]
         public void SaveUserCreatesUpdatesAndRefuses()
         {
-            var result = _program.Post("api/saveuser", new { AccountID = "ab", UserName = "测试用户", Jurisdiction = "医生", Creator = "admin" }, _admin);
+            var result = _program.Post("api/saveuser", new { AccountID = "ab", UserName = "测试用户", Jurisdiction = "医生" }, _admin);
             Assert.Equal(ParamError, (int)result["resultType"]);
             Assert.Equal("登录账号为3到12位字母或数字", (string)result["message"]);
 
             _program.CreateUser("saveuser1");
             Assert.Equal("5", (string)_program.SignIn("saveuser1", "saveuser1").body["message"]);
-            result = _program.Post("api/saveuser", new { AccountID = "saveuser1", UserName = "测试用户", Jurisdiction = "医生", Creator = "admin" }, _admin);
+            result = _program.Post("api/saveuser", new { AccountID = "saveuser1", UserName = "测试用户", Jurisdiction = "医生" }, _admin);
             Assert.Equal(Error, (int)result["resultType"]);
 
-            result = _program.Post("api/saveuser", new { AccountID = "saveuser1", UserName = "李主任", Jurisdiction = "管理员" }, _admin);
+            // an existing user is saved back with the creator it was listed with
+            result = _program.Post("api/saveuser", new { AccountID = "saveuser1", UserName = "李主任", Jurisdiction = "管理员", Creator = "admin" }, _admin);
             Assert.Equal(Success, (int)result["resultType"]);
             var user = _program.Post("api/oneuser", new { AccountID = "saveuser1" }, _admin);
             Assert.Equal("李主任", (string)user["userName"]);
