@@ -25,7 +25,7 @@ namespace Evtaren.Core.Lib
         /// <summary>
         /// 程序版本号 a.b.c.d
         /// </summary>
-        public static string GetProductVision()
+        public static string GetProductVersion()
         {
             return (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString();
         }

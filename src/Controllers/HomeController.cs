@@ -29,17 +29,17 @@ namespace Evtaren.Api.Controllers
         [Route("api/version"), Evtaren.Api.Attributes.Trace(Message = "获取程序集版本号"), AllowAnonymous]
         public string GetSystemVersion()
         {
-            string sverion = Context.GetProductVision() + " - 测试版";
+            string version = Context.GetProductVersion() + " - 测试版";
             try
             {
                 string uri = DESEncrypt.UNCheckContString(ConfigExtend.ConnectionStrings("server_uri_upload"));
                 if ( !string.IsNullOrEmpty(uri) && !uri.Contains("test") ) //测试路径
                 {
-                    sverion = sverion.Replace("测试版", "正式版");
+                    version = version.Replace("测试版", "正式版");
                 }
             }
             catch { }
-            return sverion;
+            return version;
         }
 
 
@@ -50,23 +50,23 @@ namespace Evtaren.Api.Controllers
         [Route("api/versionb"), Evtaren.Api.Attributes.Trace(Message = "获取程序集大版本号"), AllowAnonymous]
         public string GetSystemVersionb()
         {
-            string sverion = Context.GetProductVision();
-            if (!string.IsNullOrEmpty(sverion) & sverion.Split('.').Length > 2)
+            string version = Context.GetProductVersion();
+            if (!string.IsNullOrEmpty(version) & version.Split('.').Length > 2)
             {
-                var ems = sverion.Split('.');
-                sverion = ems[0] + "." + ems[1];
+                var parts = version.Split('.');
+                version = parts[0] + "." + parts[1];
             }
-            sverion += " - 测试版";
+            version += " - 测试版";
             try
             {
                 string uri = DESEncrypt.UNCheckContString(ConfigExtend.ConnectionStrings("server_uri_upload"));
                 if (!string.IsNullOrEmpty(uri) && !uri.Contains("test")) //测试路径
                 {
-                    sverion = sverion.Replace("测试版", "正式版");
+                    version = version.Replace("测试版", "正式版");
                 }
             }
             catch { }
-            return sverion;
+            return version;
         }
 
         /// <summary>
