@@ -83,7 +83,7 @@ namespace Evtaren.Core.Lib
             //检查结果类型
             string resultType = (item.DiseaseType ?? string.Empty) + "_" + ((item.DiseaseType ?? string.Empty) == ("良性") ? "Benign" : (item.DiseaseType) == ("恶性") ? "Malignant" : "") + "_" + item.ResultID;
             //图片路径
-            return System.IO.Path.Combine("export_img_" + ImageNo, docName, partType, resultType);
+            return Path.Combine("export_img_" + ImageNo, docName, partType, resultType);
         }
     }
 }

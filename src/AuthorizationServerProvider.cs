@@ -110,11 +110,11 @@ namespace Evtaren.Api
                     if (role > (int)RoleType.StaffLogin)
                         loginSvr.LockAccount(accountinfo.AccountID);
 
-                    string times = (5 - accountinfo.ErrorCount.GetValueOrDefault()).ToString();
-                    if (Convert.ToInt32(times) <= 0)
+                    int times = 5 - accountinfo.ErrorCount.GetValueOrDefault();
+                    if (times <= 0)
                         return new OperationResult(OperationResultType.QueryNull, "6");
                     else
-                        return new OperationResult(OperationResultType.QueryNull, string.Format("3+" + times));
+                        return new OperationResult(OperationResultType.QueryNull, "3+" + times);
                 }
                 else
                 {
@@ -141,8 +141,7 @@ namespace Evtaren.Api
                 if (accountinfo.IsInitial.GetValueOrDefault())
                     initiationStatus = LoginInitiationStatus.CompleteProfile;
 
-                OperationResultType resultType = OperationResultType.Normal;
-                return new OperationResult(resultType, initiationStatus.ToString(), new IdentityViewModel
+                return new OperationResult(OperationResultType.Normal, initiationStatus.ToString(), new IdentityViewModel
                 {
                     Guid = accountinfo.Guid,
                     Role = (role?.ToString() ?? string.Empty),

@@ -129,8 +129,7 @@ namespace Evtaren.Api.Controllers
         [Route("api/checkresultasc"), Trace(Message = "返回报告界面所需数据"), HttpPost]
         public object GetCheckResultsASC(CheckResults checkResults)
         {
-            var datas = mpFactory.CreateResultServer(checkResults.CheckPart).GetResultsByEntity(checkResults, false);
-            return datas;
+            return mpFactory.CreateResultServer(checkResults.CheckPart).GetResultsByEntity(checkResults, false);
         }
 
         /// <summary>

@@ -69,8 +69,7 @@ namespace Evtaren.Api.Controllers
         [HttpPost]
         public object GetWorkCensusData(Census census)
         {
-            object result = this.statisticsService.GetWorkCensusData(census);
-            return result;
+            return this.statisticsService.GetWorkCensusData(census);
         }
     }
 }

@@ -185,7 +185,7 @@ namespace Evtaren.Api.Modules
                         (item.ImageType ?? 0) <= 1 ? "B-Model" : "Doppler",
                         item.ImageName,
                         (item.ImageFingerNo ?? -1).ToString(),
-                        (item.ImageQuality??string.Empty).ToString().Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"),
+                        (item.ImageQuality??string.Empty).Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"),
                         item.Points??string.Empty,
                         ((item.Orientation_Result??string.Empty) == ("平行")) ? "Parallel" : 
                         (item.Orientation_Result == ("不平行")) ? "Not Parallel" :"",
@@ -369,7 +369,7 @@ namespace Evtaren.Api.Modules
                         (item.ImageType ?? 0) <= 1 ? "B-Model" : "Doppler",
                         item.ImageName,
                         (item.ImageFingerNo ?? -1).ToString(),
-                        (item.ImageQuality??string.Empty).ToString().Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"),
+                        (item.ImageQuality??string.Empty).Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"),
                         item.Ti_Points??string.Empty,
                         item.Points??string.Empty,
                         echoresult_new,
@@ -452,7 +452,7 @@ namespace Evtaren.Api.Modules
             //图片路径
             string imagePath = ExportImgService.GetImageFolder(timeExtend, item);
             //合并数据
-            List<string> strs = arrays.ToList<String>();
+            List<string> strs = arrays.ToList();
             // Index 3 is the position of the "Picture Hyperlink" column in every table. The first
             // three values (part, image type, file name) come before it.
             strs.Insert(3, "file:"+imagePath);
@@ -468,7 +468,7 @@ namespace Evtaren.Api.Modules
             if (results == null || !(results.Count > 0)) return null;
             string partCode = results[0].CheckPart.Split('_')[1];
             if (partCode != "kidney")
-                return null; ;
+                return null;
 
             String base64str = null;
             DataTable dt = new DataTable();
@@ -551,7 +551,7 @@ namespace Evtaren.Api.Modules
                         infos.Add((item.ImageType ?? 0) <= 1 ? "B-Model" : "Doppler");
                         infos.Add(item.ImageName);
                         infos.Add((item.ImageFingerNo ?? -1).ToString());
-                        infos.Add((item.ImageQuality??string.Empty).ToString().Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"));
+                        infos.Add((item.ImageQuality??string.Empty).Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"));
                         infos.Add(item.Points??string.Empty);
                         
                         // Position matching uses the full quoted phrase, including the quote marks
@@ -762,7 +762,7 @@ namespace Evtaren.Api.Modules
                         infos.Add((item.ImageType ?? 0) <= 1 ? "B-Model" : "Doppler");
                         infos.Add(item.ImageName);
                         infos.Add((item.ImageFingerNo ?? -1).ToString());
-                        infos.Add((item.ImageQuality??string.Empty).ToString().Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"));
+                        infos.Add((item.ImageQuality??string.Empty).Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"));
                         infos.Add(item.Points??string.Empty);
 
                         infos.Add(position_result_new);
@@ -949,7 +949,7 @@ namespace Evtaren.Api.Modules
                         infos.Add((item.ImageType ?? 0) <= 1 ? "B-Model" : "Doppler");
                         infos.Add(item.ImageName);
                         infos.Add((item.ImageFingerNo ?? -1).ToString());
-                        infos.Add((item.ImageQuality??string.Empty).ToString().Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"));
+                        infos.Add((item.ImageQuality??string.Empty).Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"));
                         infos.Add(item.Points??string.Empty);
                         infos.Add(item.Aspect_Result??string.Empty);
                         infos.Add(item.Aspect_Points??string.Empty);
@@ -1171,7 +1171,7 @@ namespace Evtaren.Api.Modules
                         infos.Add((item.ImageType ?? 0) <= 1 ? "B-Model" : "Doppler");
                         infos.Add(item.ImageName);
                         infos.Add((item.ImageFingerNo ?? -1).ToString());
-                        infos.Add((item.ImageQuality??string.Empty).ToString().Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"));
+                        infos.Add((item.ImageQuality??string.Empty).Replace("甲","A").Replace("乙","B").Replace("丙","C").Replace("丁","D"));
                         infos.Add(item.Points??string.Empty);
 
                         // Exact matching includes the quote marks around the region name. Any
@@ -1330,8 +1330,7 @@ namespace Evtaren.Api.Modules
                 worksheet.Dispose();
                 excel.Dispose();
 
-                string base64str = Convert.ToBase64String(excelbyte);
-                return base64str;
+                return Convert.ToBase64String(excelbyte);
             }
             catch (Exception exp)
             {
@@ -1367,8 +1366,7 @@ namespace Evtaren.Api.Modules
                 worksheet_nodraw.Dispose();
                 excel.Dispose();
 
-                string base64str = Convert.ToBase64String(excelbyte);
-                return base64str;
+                return Convert.ToBase64String(excelbyte);
             }
             catch (Exception exp)
             {
@@ -1450,9 +1448,9 @@ namespace Evtaren.Api.Modules
                         // Math.Round uses banker's rounding, and parsing follows the current
                         // culture. For example, "[1.6,2.5;3.5,0.4]" becomes "[2,2;4,0]". Any extra
                         // points after the second in a segment are dropped.
-                        tp1 = String.Join(",", new string[] { Math.Round(double.Parse(values[0].ToString()), 0).ToString(), Math.Round(double.Parse(values[1].ToString()), 0).ToString() });
+                        tp1 = String.Join(",", new string[] { Math.Round(double.Parse(values[0]), 0).ToString(), Math.Round(double.Parse(values[1]), 0).ToString() });
                         values = tp2.Split(',');
-                        tp2 = String.Join(",", new string[] { Math.Round(double.Parse(values[0].ToString()), 0).ToString(), Math.Round(double.Parse(values[1].ToString()), 0).ToString() });
+                        tp2 = String.Join(",", new string[] { Math.Round(double.Parse(values[0]), 0).ToString(), Math.Round(double.Parse(values[1]), 0).ToString() });
 
                         intpoints.Add(String.Join(";", new string[] { tp1, tp2 }));
                     }

@@ -124,11 +124,11 @@ namespace Evtaren.Api.Modules
         /// </summary>
         private static string GetXmlHelpFile()
         {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"Evtaren.Api.xml");
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Evtaren.Api.xml");
 
             if (!File.Exists(path)) //如果不存在，就去bin目录下边再找
             {
-                path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin", $"Evtaren.Api.xml");
+                path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin", "Evtaren.Api.xml");
                 if (!File.Exists(path))
                     path = string.Empty;
             }

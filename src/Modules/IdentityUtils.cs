@@ -121,17 +121,15 @@ namespace Evtaren.Api.Modules
                 return null;
             }
 
-            string result = null;
             try
             {
                 // Invalid base64 produces null instead of an exception.
-                result = Encoding.UTF8.GetString(System.Convert.FromBase64String(parameter));
+                return Encoding.UTF8.GetString(System.Convert.FromBase64String(parameter));
             }
             catch
             {
-                result = null;
+                return null;
             }
-            return result;
         }
 
         /// <summary>
